@@ -28,13 +28,17 @@ namespace com.CydaLix.Taskbar.Image.Tests
             });
             server.OutputDataReceived += (sender, e) =>
             {
+                if (e.Data == null)
+                {
+                    return;
+                }
                 lock (requests)
                 {
-                    if (e.Data != null && e.Data.StartsWith("listening on "))
+                    if (e.Data.StartsWith("listening on "))
                     {
                         Port = int.Parse(e.Data.Substring("listening on ".Length));
                     }
-                    else if (e.Data != null)
+                    else
                     {
                         requests.Add(e.Data);
                     }
