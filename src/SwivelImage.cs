@@ -42,10 +42,6 @@ namespace com.CydaLix.Taskbar.Image
                 Settings = settings;
             }
 
-            // Assigning this sets the process-wide callback, so every HTTPS request in the process
-            // is validated by this instance's Settings; a later instance replaces it.
-            ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
-
             OriginalWidth = base.Width;
             OriginalHeight = base.Height;
         }
@@ -153,7 +149,7 @@ namespace com.CydaLix.Taskbar.Image
 
             try
             {
-                WebClient webClient = new WebClient();
+                WebClient webClient = new CertificateCheckingWebClient(ValidateServerCertificate);
                 if (!sslSettings.UseAutomaticProxy)
                 {
                     webClient.Proxy = sslSettings.NoProxy ? null : new WebProxy(sslSettings.Proxy);
@@ -218,6 +214,11 @@ namespace com.CydaLix.Taskbar.Image
                 {
                     OnImageError(e);
                 }
+            }
+            catch (UriFormatException e)
+            {
+                // A missing or malformed URL or proxy address is reported, with no failover.
+                OnImageError(e);
             }
         }
 
@@ -288,14 +289,23 @@ namespace com.CydaLix.Taskbar.Image
                 try
                 {
                     readStream = result.Result;
-                    turingImage = System.Drawing.Image.FromStream(readStream);
+                    // The image reads its stream for as long as it lives, so it gets a copy that stays open.
+                    MemoryStream imageStream = new MemoryStream();
+                    readStream.CopyTo(imageStream);
+                    imageStream.Position = 0;
+                    System.Drawing.Image previousImage = turingImage;
+                    turingImage = System.Drawing.Image.FromStream(imageStream);
                     // The image's own size becomes the control size that Refresh applies.
                     OriginalWidth = turingImage.Width;
                     OriginalHeight = turingImage.Height;
                     Refresh();
-                    // If decoding throws, this is skipped and refreshing stays true, so later
-                    // RefreshImage calls do nothing.
+                    previousImage?.Dispose();
                     refreshing = false;
+                }
+                catch (ArgumentException e)
+                {
+                    // A body that is not an image is reported like any other error.
+                    OnImageError(e);
                 }
                 finally
                 {
@@ -308,6 +318,30 @@ namespace com.CydaLix.Taskbar.Image
         {
             refreshing = false;
             ImageError?.Invoke(this, new SwivelErrorEventArgs(error));
+        }
+
+        /// <summary>
+        /// Checks the server certificate of its own requests with the given callback, leaving the
+        /// process-wide callback to the rest of the process.
+        /// </summary>
+        private class CertificateCheckingWebClient : WebClient
+        {
+            private readonly RemoteCertificateValidationCallback validationCallback;
+
+            public CertificateCheckingWebClient(RemoteCertificateValidationCallback validationCallback)
+            {
+                this.validationCallback = validationCallback;
+            }
+
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                WebRequest request = base.GetWebRequest(address);
+                if (request is HttpWebRequest httpRequest)
+                {
+                    httpRequest.ServerCertificateValidationCallback = validationCallback;
+                }
+                return request;
+            }
         }
     }
 }

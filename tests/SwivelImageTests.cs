@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using com.CydaLix.Taskbar.Tools;
 using Xunit;
@@ -90,6 +92,18 @@ namespace com.CydaLix.Taskbar.Image.Tests
                 Assert.NotEqual(host.Errors[0].EventID, host.Errors[1].EventID);
                 Assert.True(host.Errors[0].SameEvent(host.Errors[0].EventID));
                 Assert.False(host.Errors[0].SameEvent(host.Errors[1].EventID));
+
+                // Python source stands in for a server that answers with no image: each call reports it.
+                ServerSettings text = host.Server("text");
+                text.ImageUrl = new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "image_server.py")).AbsoluteUri;
+                image.ServerName = "text";
+                image.Settings = SettingsOf("demo", text);
+                image.RefreshImage();
+                host.WaitForEvent();
+                image.RefreshImage();
+                host.WaitForEvent();
+                Assert.Equal(4, host.Errors.Count);
+                Assert.IsType<ArgumentException>(host.Errors[3].GetException());
             }
         }
 
@@ -113,6 +127,8 @@ namespace com.CydaLix.Taskbar.Image.Tests
                 Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
                 Assert.Equal(permitSelfSigned ? 1 : 0, host.Changes);
                 Assert.Equal(permitSelfSigned ? 0 : 1, host.Errors.Count);
+                // The permission is the control's own: other HTTPS calls in the process still refuse the certificate.
+                Assert.Throws<WebException>(() => new WebClient().DownloadData("https://localhost:" + host.Port + "/image"));
             }
         }
 
