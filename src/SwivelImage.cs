@@ -144,22 +144,22 @@ namespace com.CydaLix.Taskbar.Image
             bool autoServer = string.IsNullOrEmpty(ServerName);
             // With no ServerName, servers are tried by index starting at 0; with one set, only
             // that named server is used and there is no failover.
-            ServerSettings sslSettings = autoServer ? Settings[serverIdx] : Settings[ServerName];
+            ServerSettings serverSettings = autoServer ? Settings[serverIdx] : Settings[ServerName];
             string usernameToUse = Username ?? Settings.Username;
 
             try
             {
                 WebClient webClient = new CertificateCheckingWebClient(ValidateServerCertificate);
-                if (!sslSettings.UseAutomaticProxy)
+                if (!serverSettings.UseAutomaticProxy)
                 {
-                    webClient.Proxy = sslSettings.NoProxy ? null : new WebProxy(sslSettings.Proxy);
+                    webClient.Proxy = serverSettings.NoProxy ? null : new WebProxy(serverSettings.Proxy);
                 }
 
-                if (sslSettings.SslEnabled)
+                if (serverSettings.SslEnabled)
                 {
                     // SecurityProtocol is process-wide, so this also changes the protocol for
                     // other connections opened afterwards.
-                    ServicePointManager.SecurityProtocol = sslSettings.TlsType;
+                    ServicePointManager.SecurityProtocol = serverSettings.TlsType;
                 }
 
                 // The handler receives serverIdx as UserState, which it needs to move on to the
@@ -170,13 +170,13 @@ namespace com.CydaLix.Taskbar.Image
                 switch (ImageType)
                 {
                     case ImageType.StringRequest: 
-                        baseUrl = sslSettings.StringRequestUrl; 
+                        baseUrl = serverSettings.StringRequestUrl; 
                         break;
                     case ImageType.Index: 
-                        baseUrl = sslSettings.IndexUrl; 
+                        baseUrl = serverSettings.IndexUrl; 
                         break;
                     default: 
-                        baseUrl = sslSettings.ImageUrl; 
+                        baseUrl = serverSettings.ImageUrl; 
                         break;
                 }
 
