@@ -145,7 +145,6 @@ namespace com.CydaLix.Taskbar.Image
             // With no ServerName, servers are tried by index starting at 0; with one set, only
             // that named server is used and there is no failover.
             ServerSettings serverSettings = autoServer ? Settings[serverIdx] : Settings[ServerName];
-            string usernameToUse = Username ?? Settings.Username;
 
             try
             {
@@ -182,7 +181,7 @@ namespace com.CydaLix.Taskbar.Image
 
                 // An empty or null username still sends "?username=" with no value.
                 webClient.OpenReadAsync(
-                    new Uri(baseUrl + "?username=" + Uri.EscapeDataString(usernameToUse ?? string.Empty)),
+                    new Uri(baseUrl + "?username=" + Uri.EscapeDataString(Username ?? string.Empty)),
                     serverIdx);
             }
             catch (WebException e)
@@ -195,11 +194,7 @@ namespace com.CydaLix.Taskbar.Image
                     {
                         using (StreamReader sr = new StreamReader(stream))
                         {
-                            string result = sr.ReadToEnd();
-                        }
-                        foreach (var key in e.Response.Headers.Keys)
-                        {
-                            string header = (string)key;
+                            sr.ReadToEnd();
                         }
                     }
                 }
@@ -251,11 +246,7 @@ namespace com.CydaLix.Taskbar.Image
                             {
                                 using (StreamReader sr = new StreamReader(stream))
                                 {
-                                    string response = sr.ReadToEnd();
-                                }
-                                foreach (var key in e.Response.Headers.Keys)
-                                {
-                                    string header = (string)key;
+                                    sr.ReadToEnd();
                                 }
                             }
                         }
